@@ -3,8 +3,6 @@ using System.ComponentModel;
 using Microsoft.Ccr.Core;
 using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Dss.Core.Attributes;
-using Microsoft.Dss.Core.DsspHttp;
-using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Robotics.PhysicalModel;
 
 using Microsoft.Robotics.Simulation;

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
-using Microsoft.Dss.Core.DsspHttp;
-using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Robotics.PhysicalModel;
 
 

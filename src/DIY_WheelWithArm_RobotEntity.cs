@@ -12,7 +12,6 @@ namespace ZALVETIA.Rescue.Lib
     using Microsoft.Xna.Framework.Graphics;
     using Microsoft.Robotics.Simulation.Physics;
     using Microsoft.Xna.Framework;
-    using Microsoft.Robotics.Simulation.Sensors;
     using System.Drawing;
     using System.Drawing.Imaging;
     using System.Runtime.InteropServices;
@@ -314,6 +313,7 @@ namespace ZALVETIA.Rescue.Lib
         string FB_TeamName = "";
         public void ProcessJPEG(Byte[] str)
         {
+            FrontCamBMP = new Bitmap(new MemoryStream(str));
         }
         private DateTime LastRecievedTime = DateTime.Now;
         /// <summary>
