@@ -26,7 +26,6 @@ namespace Microsoft.Robotics.Simulation.Physics
     public class ShapeProperties
     {
         public string Name;
-        public float Mass;
         public Pose LocalPose = new Pose();
         public MaterialProperties Material;
         public Vector4 DiffuseColor;
@@ -34,7 +33,6 @@ namespace Microsoft.Robotics.Simulation.Physics
         public ShapeProperties(string name, float mass, Pose localPose)
         {
             Name = name;
-            Mass = mass;
             LocalPose = localPose;
             Material = new MaterialProperties(name, 0, 0, 0);
         }
@@ -53,8 +51,6 @@ namespace Microsoft.Robotics.Simulation.Physics
 
     public class SphereShapeProperties : ShapeProperties
     {
-        public float Radius;
-
         public SphereShapeProperties()
             : base(null, 0, new Pose())
         {
@@ -63,7 +59,6 @@ namespace Microsoft.Robotics.Simulation.Physics
         public SphereShapeProperties(float mass, Pose localPose, float radius)
             : base(null, mass, localPose)
         {
-            Radius = radius;
         }
     }
 
