@@ -189,9 +189,9 @@ namespace ZALVETIA.Rescue.Lib
                         if(_bLaser)
                             LaserData[impP.ReadingIndex] = (int)(1000 * Math.Sqrt(dist));
 
-                        // In laser mode only rays 88, 91 and 94, near the centre ray 90, set
-                        // Distance; IR mode uses every ray.
-                        if(!_bLaser || impP.ReadingIndex == 88 || impP.ReadingIndex == 91 || impP.ReadingIndex == 94)
+                        // In laser mode only rays 87, 90 and 93, at -3, 0 and +3 degrees like the
+                        // IR rays, set Distance; IR mode uses every ray.
+                        if(!_bLaser || impP.ReadingIndex == 87 || impP.ReadingIndex == 90 || impP.ReadingIndex == 93)
                         if (dist < r)
                         {
                             r = dist;

@@ -1261,7 +1261,7 @@ namespace ZALVETIA.Rescue.Lib
             BMP.UnlockBits(bitmapData);
             MemoryStream s = new MemoryStream();
             BMP.Save(s, ImageFormat.Jpeg);
-            Byte[] buffer = s.GetBuffer();
+            Byte[] buffer = s.ToArray();
             Byte[] AIData = new Byte[buffer.Length+4];
             AIData[0] = 255;
             AIData[1] = 216;
@@ -1449,7 +1449,7 @@ namespace ZALVETIA.Rescue.Lib
         }
         private int total_color_patchs;
         private ColorPatch[] cp = new ColorPatch[3600] ;
-        private ColorPatch[] cpSel = new ColorPatch[1000];
+        private ColorPatch[] cpSel = new ColorPatch[3600];
         private ColorSegement[] curline_cs = new ColorSegement[320];
         private ColorSegement[] preline_cs = new ColorSegement[320];
         private ColorSegement[] preline_csp = null;
@@ -1460,7 +1460,8 @@ namespace ZALVETIA.Rescue.Lib
             int st_x = 0, end_x = 0;
             st_x = curline_csp[cs_index].st_x;
             end_x = curline_csp[cs_index].end_x;
-            // Past 3600 patches no new patch is made.
+            // Past 3600 patches no new patch is made; the run keeps index -1 and the next row skips
+            // it.
             if (total_color_patchs >= 3600) return;
             // Sum of x over the run: run 3..6 is 3 pixels, and 3*(3+6-1)/2 = 12 = 3+4+5.
             cp[total_color_patchs].CenterX = (end_x - st_x) * (st_x + end_x - 1) / 2;
@@ -1556,7 +1557,7 @@ namespace ZALVETIA.Rescue.Lib
             curline_csp[cs_index].index = -1;
             while (preline_csp[i].end_x <= st_x) i++;
             while (preline_csp[i].st_x < end_x)
-                if (preline_csp[i].color != color) i++;
+                if (preline_csp[i].color != color || preline_csp[i].index == -1) i++;
                 else
                 {
                     if (curline_csp[cs_index].index == -1)
@@ -1782,7 +1783,7 @@ namespace ZALVETIA.Rescue.Lib
             for (int i = 0; i < 3600; i++)
             {
                 cp[i] = new ColorPatch();
-                if (i < 1000) cpSel[i] = new ColorPatch();
+                cpSel[i] = new ColorPatch();
             }
         }
         #endregion
@@ -2137,6 +2138,8 @@ namespace ZALVETIA.Rescue.Lib
         #region Step 10-2  Subscribe To Entity Update Operation
         public override void Dispose()
         {
+            if (taskQueue != null) taskQueue.Dispose();
+            if (dispatcher != null) dispatcher.Dispose();
             base.Dispose();
         }
         #endregion //Step 10-2

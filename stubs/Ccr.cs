@@ -91,13 +91,20 @@ namespace Microsoft.Ccr.Core
         }
     }
 
-    public class Dispatcher
+    public class Dispatcher : IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
-    public class DispatcherQueue
+    public class DispatcherQueue : IDisposable
     {
         public DispatcherQueue(string name, Dispatcher dispatcher)
+        {
+        }
+
+        public void Dispose()
         {
         }
     }
