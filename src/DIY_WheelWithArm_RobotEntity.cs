@@ -1450,8 +1450,9 @@ namespace ZALVETIA.Rescue.Lib
         private int total_color_patchs;
         private ColorPatch[] cp = new ColorPatch[3600] ;
         private ColorPatch[] cpSel = new ColorPatch[3600];
-        private ColorSegement[] curline_cs = new ColorSegement[320];
-        private ColorSegement[] preline_cs = new ColorSegement[320];
+        // A row holds at most 320 runs, one a pixel, and the sentinel after them.
+        private ColorSegement[] curline_cs = new ColorSegement[321];
+        private ColorSegement[] preline_cs = new ColorSegement[321];
         private ColorSegement[] preline_csp = null;
         private ColorSegement[] curline_csp = null;
 
@@ -1774,7 +1775,7 @@ namespace ZALVETIA.Rescue.Lib
             if (File.Exists(Doc.CSF.Get(Doc.CSFolder.RescueTemp) + "CS.R\\Colors.xml")) colors = (List<ColorRange>)CLR.Archive.Load_XMLObj(Doc.CSF.Get(Doc.CSFolder.RescueTemp) + "CS.R\\Colors.xml", typeof(List<ColorRange>));
             if (colors == null)colors = new List<ColorRange>();
             InitLookupTable();
-            for (int i = 0; i < 320; i++)
+            for (int i = 0; i < 321; i++)
             {
                 curline_cs[i] = new ColorSegement();
                 preline_cs[i] = new ColorSegement();
