@@ -53,7 +53,7 @@ namespace ZALVETIA.Rescue.Lib
         bool _bLaser=false;
 
         /// <summary>
-        /// Default Constructor.  Use Only When Desearlizing
+        /// Default Constructor.  Use Only When Deserializing
         /// </summary>
         public CLR_IREntity()
             : base()
@@ -74,28 +74,27 @@ namespace ZALVETIA.Rescue.Lib
             // Laser defaults: 180 degree span, 181 rays, 1 degree apart; the range of 1.86 is the
             // same in both modes.
             float range = 1.86F;
-            float rate = 180f;
-            float reach = 181;
+            float span = 180f;
+            float rays = 181;
 
             // IR: a 6 degree span with 3 rays gives an increment of 6/(3-1) = 3 degrees, so the
             // rays point at -3, 0 and +3 degrees.
             if (!bLaser)
             {
-                range = 1.86F;
-                rate = 6f;
-                reach = 3f;
+                span = 6f;
+                rays = 3f;
             }
 
-            RaycastProperties = new RaycastProperties(); ;
-            RaycastProperties.StartAngle = -rate / 2;
-            RaycastProperties.EndAngle = rate / 2;
-            RaycastProperties.AngleIncrement = rate / (reach-1);
+            RaycastProperties = new RaycastProperties();
+            RaycastProperties.StartAngle = -span / 2;
+            RaycastProperties.EndAngle = span / 2;
+            RaycastProperties.AngleIncrement = span / (rays-1);
             RaycastProperties.Range = range;
             RaycastProperties.OriginPose = new Pose();
         }
 
         /// <summary>
-        /// The overridden initalization method for the IR sensor entity.
+        /// The overridden initialization method for the IR sensor entity.
         /// </summary>
         public override void Initialize(GraphicsDevice device, PhysicsEngine physicsEngine)
         {
@@ -108,10 +107,10 @@ namespace ZALVETIA.Rescue.Lib
             base.Update(update);
 
             // RaycastProperties is null during the second base update and restored right after it.
-            RaycastProperties undefProp = this.RaycastProperties;
+            RaycastProperties savedProperties = this.RaycastProperties;
             this.RaycastProperties = null;
             base.Update(update);
-            this.RaycastProperties = undefProp;
+            this.RaycastProperties = savedProperties;
 
             ElapsedSinceLastScan += (float)update.ElapsedTime;
             ApplicationTime = (float)update.ApplicationTime;
@@ -136,19 +135,19 @@ namespace ZALVETIA.Rescue.Lib
                 // RayOffset is given in the parent's frame, so it is rotated by the parent
                 // orientation before being added to its position.
                 Xna.Matrix rot = Xna.Matrix.CreateFromQuaternion(TypeConversion.ToXNA(base.Parent.State.Pose.Orientation));
-                Xna.Vector3 tt = Xna.Vector3.Transform(TypeConversion.ToXNA(RayOffset), rot);
+                Xna.Vector3 offset = Xna.Vector3.Transform(TypeConversion.ToXNA(RayOffset), rot);
 
                 RaycastProperties.OriginPose.Position
                     = base.Parent.State.Pose.Position
-                    + TypeConversion.FromXNA(tt);
+                    + TypeConversion.FromXNA(offset);
 
                 RaycastResultsPort = PhysicsEngine.Raycast2D(RaycastProperties);
                 
-                RaycastResult rr;
-                // Test only takes a result that is already posted; if none is posted, rr is null
-                // and the readings stay at full range.
-                RaycastResultsPort.Test(out rr);
-                LastResults = rr;
+                RaycastResult result;
+                // Test only takes a result that is already posted; if none is posted, result is
+                // null and the readings stay at full range.
+                RaycastResultsPort.Test(out result);
+                LastResults = result;
 
                 // Each reading starts at the range in millimetres, for example 1.86 becomes 1860,
                 // so rays that hit nothing report maximum range.
@@ -165,37 +164,34 @@ namespace ZALVETIA.Rescue.Lib
                 }
 
                 // Squared distances are compared so only the closest hit needs a square root.
-                float r = RaycastProperties.Range * RaycastProperties.Range;
-                Xna.Vector4 v = new Xna.Vector4(
+                float closest = RaycastProperties.Range * RaycastProperties.Range;
+                Xna.Vector4 origin = new Xna.Vector4(
                     TypeConversion.ToXNA(RaycastProperties.OriginPose.Position), 1.0f);
 
-                foreach (RaycastImpactPoint impP in LastResults.ImpactPoints)
+                foreach (RaycastImpactPoint impact in LastResults.ImpactPoints)
                 {
 
                     // Hits on surfaces with the sensor box's material are skipped, so the sensor
                     // does not measure its own housing.
-                    if (impP.Material.Name == LaserBox.BoxState.Material.Name)
+                    if (impact.Material.Name != LaserBox.BoxState.Material.Name)
                     {
-                    }
-                    else
-                    {
-                        Xna.Vector3 v2 = new Xna.Vector3(
-                            impP.Position.X - v.X,
-                            impP.Position.Y - v.Y,
-                            impP.Position.Z - v.Z);
+                        Xna.Vector3 delta = new Xna.Vector3(
+                            impact.Position.X - origin.X,
+                            impact.Position.Y - origin.Y,
+                            impact.Position.Z - origin.Z);
 
-                        float dist = v2.LengthSquared();
+                        float dist = delta.LengthSquared();
                         
                         if(_bLaser)
-                            LaserData[impP.ReadingIndex] = (int)(1000 * Math.Sqrt(dist));
+                            LaserData[impact.ReadingIndex] = (int)(1000 * Math.Sqrt(dist));
 
                         // In laser mode only rays 87, 90 and 93, at -3, 0 and +3 degrees like the
                         // IR rays, set Distance; IR mode uses every ray.
-                        if(!_bLaser || impP.ReadingIndex == 87 || impP.ReadingIndex == 90 || impP.ReadingIndex == 93)
-                        if (dist < r)
+                        if(!_bLaser || impact.ReadingIndex == 87 || impact.ReadingIndex == 90 || impact.ReadingIndex == 93)
+                        if (dist < closest)
                         {
-                            r = dist;
-                            _distance = (float)Math.Sqrt((double)r);
+                            closest = dist;
+                            _distance = (float)Math.Sqrt(closest);
                         }
                     }
                 }

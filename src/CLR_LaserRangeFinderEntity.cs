@@ -56,11 +56,6 @@ namespace ZALVETIA.Rescue.Lib
         {
             get { return SCAN_INTERVAL; }
         }
-        /// <summary>
-        /// This constant is not referenced by the members shown.
-        /// </summary>
-        const float IMPACT_SPHERE_RADIUS = 0.02f;
-
         RaycastProperties _raycastProperties;
         public RaycastProperties RaycastProperties
         {
@@ -81,7 +76,7 @@ namespace ZALVETIA.Rescue.Lib
         }
 
         /// <summary>
-        /// Default Constructor.  Use Only When Desearlizing
+        /// Default Constructor.  Use Only When Deserializing
         /// </summary>
         public CLR_LaserRangeFinderEntity()
             : base()
@@ -125,7 +120,7 @@ namespace ZALVETIA.Rescue.Lib
         }
 
         /// <summary>
-        /// The overridden initalization method for the laser rangefinder entity.  The entity must have a parent.
+        /// The overridden initialization method for the laser rangefinder entity.  The entity must have a parent.
         /// </summary>
         public override void Initialize(GraphicsDevice device, PhysicsEngine physicsEngine)
         {
