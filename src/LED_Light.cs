@@ -29,7 +29,7 @@ namespace ZALVETIA.Rescue.Lib
         /// A negative team selects the colour blink mode in MyUpdate; 0 shows blue and 1 shows red.
         /// </summary>
         private int _team = -1;
-        private int time_i = 0;
+        private int _blinkFrame = 0;
         private Texture2D red_texture;
         private Texture2D blue_texture;
         private Texture2D green_texture;
@@ -54,10 +54,6 @@ namespace ZALVETIA.Rescue.Lib
             set
             {
                 this._color = value;
-
-                if (value == 0) {
-                    this._color = 0;
-                }
             }
         }
 
@@ -140,10 +136,10 @@ namespace ZALVETIA.Rescue.Lib
             if (this._team < 0) {
                 // The counter advances once per Update call, so the blink period counts frames,
                 // not seconds.
-                this.time_i++;
+                this._blinkFrame++;
                 // Six frames per cycle: three in this phase and three in the other. Colour 1
                 // alternates white and red, and colour 2 stays red.
-                if (this.time_i % 6 < 3) {
+                if (this._blinkFrame % 6 < 3) {
                     // Colours 11 to 71 have no case here, so during these three frames they keep
                     // the texture set in the other phase and look steady.
                     if (this._color == 0)
