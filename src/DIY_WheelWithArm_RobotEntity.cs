@@ -59,7 +59,7 @@ namespace ZALVETIA.Rescue.Lib
             }
         }
         #endregion
-        private bool _bRepalce = false;
+        private bool _bReplace = false;
 
         Vector3 _newPosition;
         Vector3 _newRotation;
@@ -71,13 +71,13 @@ namespace ZALVETIA.Rescue.Lib
         {
             _newPosition = pos;
             _newRotation = Rotation;
-            _bRepalce = true;
+            _bReplace = true;
         }
         public void ReplaceMyPose(Vector3 pos, Vector3 rot)
         {
             _newPosition = pos;
             _newRotation = rot;
-            _bRepalce = true;
+            _bReplace = true;
         }
         public void GetSensorValue(out int UsF, out int UsB, out int UsL, out int UsR, out int CsL, out int CsR, out int Rot, out float RotSpL, out float RotSpR)
         {
@@ -315,7 +315,7 @@ namespace ZALVETIA.Rescue.Lib
         {
             FrontCamBMP = new Bitmap(new MemoryStream(str));
         }
-        private DateTime LastRecievedTime = DateTime.Now;
+        private DateTime LastReceivedTime = DateTime.Now;
         /// <summary>
         /// Takes a frame as rebuilt by Receive_AIData: 204,221, the command at offset 2, data from
         /// offset 6, and 204,221 as the last two bytes. n ints therefore make 4n + 8 bytes.
@@ -325,7 +325,7 @@ namespace ZALVETIA.Rescue.Lib
             if (str == null) return;
             if (str.Length < 8) return;
             if (str[0] != 204 && str[1] != 221) return;
-            LastRecievedTime = DateTime.Now;
+            LastReceivedTime = DateTime.Now;
             AI_CMD Command = (AI_CMD)BitConverter.ToInt32(str, 2);
             if (Command == AI_CMD.GetActuatorCommand)
             {
@@ -584,12 +584,12 @@ namespace ZALVETIA.Rescue.Lib
         }
 
         /// <summary>
-        /// Counts as connected while a package arrived within the last 3 s. LastRecievedTime starts
+        /// Counts as connected while a package arrived within the last 3 s. LastReceivedTime starts
         /// at construction, so the first 3 seconds also count as connected.
         /// </summary>
         public bool IsConnected()
         {
-            if ((DateTime.Now - LastRecievedTime).TotalSeconds >= 3)return false;
+            if ((DateTime.Now - LastReceivedTime).TotalSeconds >= 3)return false;
             return true;
         }
         private bool _bAICam = false;
@@ -633,7 +633,7 @@ namespace ZALVETIA.Rescue.Lib
             }
             return true;
         }
-        private int StopedTimeUnits=0;
+        private int StoppedTimeUnits=0;
         private string _Last_AI_File = null;
         public string Get_AI_FileName()
         {
@@ -715,7 +715,7 @@ namespace ZALVETIA.Rescue.Lib
                 if (_SensorValues[(int)COMPONENT_ENUM.LEFT_WHEEL] < -100) _SensorValues[(int)COMPONENT_ENUM.LEFT_WHEEL] = -100;
                 SetSpeedInner(_SensorValues[(int)COMPONENT_ENUM.LEFT_WHEEL], _SensorValues[(int)COMPONENT_ENUM.RIGHT_WHEEL],speedRatio);
                 //Search States Check
-                bool bSladyState = (_SensorValues[(int)COMPONENT_ENUM.LEFT_WHEEL] == 0) && (_SensorValues[(int)COMPONENT_ENUM.RIGHT_WHEEL] == 0);
+                bool bStoppedState = (_SensorValues[(int)COMPONENT_ENUM.LEFT_WHEEL] == 0) && (_SensorValues[(int)COMPONENT_ENUM.RIGHT_WHEEL] == 0);
                 // Once FindObject or UnloadObject is reached it is not left here; only StartSearch
                 // goes back to Search.
                 if (RobSearchState != SearchState.UnloadObject && RobSearchState != SearchState.FindObject)
@@ -723,38 +723,38 @@ namespace ZALVETIA.Rescue.Lib
                     // The units digit of LED1 set to 1 signals a find, and the tens digit is the
                     // object category read by SetRecPos. For example, LED1 = 21 is a find of
                     // category 2.
-                    if (_SensorValues[(int)COMPONENT_ENUM.LED1] % 10 == 1 & bSladyState)
+                    if (_SensorValues[(int)COMPONENT_ENUM.LED1] % 10 == 1 & bStoppedState)
                     {
                         if (RobSearchState != SearchState.FindObjectStart)
                         {
-                            StopedTimeUnits = 0;
+                            StoppedTimeUnits = 0;
                             _RobSearchState = SearchState.FindObjectStart;
                             SetRecPos(ref RulePos_Unload);
                         }
                         // Counts consecutive calls with both wheels at 0. Entering the start state
                         // makes it 1, and the state advances on the 39th call. Calls come once per
                         // ExeAI with a library, or once per reply on the network.
-                        StopedTimeUnits++;
-                        if(StopedTimeUnits>38 && RobSearchState == SearchState.FindObjectStart)
+                        StoppedTimeUnits++;
+                        if(StoppedTimeUnits>38 && RobSearchState == SearchState.FindObjectStart)
                         {
                             _RobSearchState = SearchState.FindObject;
-                            StopedTimeUnits = -1;
+                            StoppedTimeUnits = -1;
                         }
                     }
-                    else if (_SensorValues[(int)COMPONENT_ENUM.LED1] == 2 & bSladyState)
+                    else if (_SensorValues[(int)COMPONENT_ENUM.LED1] == 2 & bStoppedState)
                     {
                         // Unloading needs LED1 to be exactly 2, unlike the find test, which checks
                         // only the units digit.
                         if (RobSearchState != SearchState.UnloadObjectStart)
                         {
-                            StopedTimeUnits = 0;
+                            StoppedTimeUnits = 0;
                             _RobSearchState = SearchState.UnloadObjectStart;
                             SetRecPos(ref RulePos_Unload);
                         }
-                        StopedTimeUnits++;
-                        if (StopedTimeUnits > 38 && RobSearchState == SearchState.UnloadObjectStart)
+                        StoppedTimeUnits++;
+                        if (StoppedTimeUnits > 38 && RobSearchState == SearchState.UnloadObjectStart)
                         {
-                            StopedTimeUnits = -1;
+                            StoppedTimeUnits = -1;
                             _RobSearchState = SearchState.UnloadObject;
                         }
                     }
@@ -762,7 +762,7 @@ namespace ZALVETIA.Rescue.Lib
                     {
                         // Any wheel motion or other LED value returns to Search and drops the stop
                         // count.
-                        StopedTimeUnits = -1;
+                        StoppedTimeUnits = -1;
                         _RobSearchState = SearchState.Search;
                     }
                 }
@@ -887,7 +887,7 @@ namespace ZALVETIA.Rescue.Lib
             if (te == null) return;
             if (te1 == null) bRGB = false; else bRGB = true;
             color_sensor_entity = new CameraEntity(16, 16, (float)(Math.PI *0.06));
-            // Component name plus GUID, so GetChidren can find the child by component name.
+            // Component name plus GUID, so GetChildren can find the child by component name.
             color_sensor_entity.State.Name = cn.ToString() + "--" + System.Guid.NewGuid();
             // Type 1 moves the sensor to x = 0, z = 0.032, changing the design's own sensor
             // position.
@@ -971,7 +971,7 @@ namespace ZALVETIA.Rescue.Lib
         /// CompetitionType and bDriverCam must be set first. The left colour sensor is created only
         /// for type 0.
         /// </summary>
-        private void CreateChidren()
+        private void CreateChildren()
         {
             if (bDriverCam) CreateDriveCam();
             //Color Sensors;
@@ -1031,9 +1031,9 @@ namespace ZALVETIA.Rescue.Lib
         }
         /// <summary>
         /// Rebinds fields from existing children by name substring, for entities not built by
-        /// CreateChidren. Test order matters if one component name contains another.
+        /// CreateChildren. Test order matters if one component name contains another.
         /// </summary>
-        private void GetChidren()
+        private void GetChildren()
         {
             foreach (VisualEntity child in Children)
             {
@@ -1285,7 +1285,7 @@ namespace ZALVETIA.Rescue.Lib
             if (bColorCodedImage)
             {
                 ColorImage(FrontCamBMPData);
-                GetColorPatchs();
+                GetColorPatches();
                 GetObjectsInPics(); 
             }
             BitmapData bitmapData = BMP.LockBits(new Drawing.Rectangle(0, 0, 320, 240), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
@@ -1354,7 +1354,7 @@ namespace ZALVETIA.Rescue.Lib
         /// A run covering [st_x, end_x) on one row. index is its patch, and color -1 marks the
         /// closing sentinel.
         /// </summary>
-        private class ColorSegement
+        private class ColorSegment
         {
             public int st_x, end_x;
             public int index;
@@ -1447,14 +1447,14 @@ namespace ZALVETIA.Rescue.Lib
             }
 
         }
-        private int total_color_patchs;
+        private int total_color_patches;
         private ColorPatch[] cp = new ColorPatch[3600] ;
         private ColorPatch[] cpSel = new ColorPatch[3600];
         // A row holds at most 320 runs, one a pixel, and the sentinel after them.
-        private ColorSegement[] curline_cs = new ColorSegement[321];
-        private ColorSegement[] preline_cs = new ColorSegement[321];
-        private ColorSegement[] preline_csp = null;
-        private ColorSegement[] curline_csp = null;
+        private ColorSegment[] curline_cs = new ColorSegment[321];
+        private ColorSegment[] preline_cs = new ColorSegment[321];
+        private ColorSegment[] preline_csp = null;
+        private ColorSegment[] curline_csp = null;
 
         private void NewColorPatch(int cs_index, int y, int color)
         {
@@ -1463,18 +1463,18 @@ namespace ZALVETIA.Rescue.Lib
             end_x = curline_csp[cs_index].end_x;
             // Past 3600 patches no new patch is made; the run keeps index -1 and the next row skips
             // it.
-            if (total_color_patchs >= 3600) return;
+            if (total_color_patches >= 3600) return;
             // Sum of x over the run: run 3..6 is 3 pixels, and 3*(3+6-1)/2 = 12 = 3+4+5.
-            cp[total_color_patchs].CenterX = (end_x - st_x) * (st_x + end_x - 1) / 2;
-            cp[total_color_patchs].CenterY = y * (end_x - st_x);
-            cp[total_color_patchs].total_num = end_x - st_x;
-            cp[total_color_patchs].MaxX = end_x - 1;
-            cp[total_color_patchs].MaxY = y;
-            cp[total_color_patchs].MinX = st_x;
-            cp[total_color_patchs].MinY = y;
-            cp[total_color_patchs].color = color;
-            curline_csp[cs_index].index = total_color_patchs;
-            total_color_patchs++;
+            cp[total_color_patches].CenterX = (end_x - st_x) * (st_x + end_x - 1) / 2;
+            cp[total_color_patches].CenterY = y * (end_x - st_x);
+            cp[total_color_patches].total_num = end_x - st_x;
+            cp[total_color_patches].MaxX = end_x - 1;
+            cp[total_color_patches].MaxY = y;
+            cp[total_color_patches].MinX = st_x;
+            cp[total_color_patches].MinY = y;
+            cp[total_color_patches].color = color;
+            curline_csp[cs_index].index = total_color_patches;
+            total_color_patches++;
         }
 
         /// <summary>
@@ -1489,7 +1489,7 @@ namespace ZALVETIA.Rescue.Lib
             int cur_color = c_img[0];
             num2 = 0;
             num1 = 0;
-            total_color_patchs = 0;
+            total_color_patches = 0;
             curline_csp = curline_cs;
             preline_csp = preline_cs;
             cur_c = cur_color;
@@ -1664,7 +1664,7 @@ namespace ZALVETIA.Rescue.Lib
             curline_csp[num1].color = -1;
         }
 
-        private void GetColorPatchs()
+        private void GetColorPatches()
         {
             // Pixels that matched no range form the background.
             CP_FirstLine(colors.Count);
@@ -1685,7 +1685,7 @@ namespace ZALVETIA.Rescue.Lib
             int num = 0, minsize = 8;
             int X = 0, Y = 0;
 
-            for (int i = 0; i < total_color_patchs; i++)
+            for (int i = 0; i < total_color_patches; i++)
             {
                 if (cp[i].color == -1) continue;
                 if (cp[i].total_num < minsize) continue;
@@ -1702,8 +1702,8 @@ namespace ZALVETIA.Rescue.Lib
                 cpSel[num].RealY = (int)(16.0f * Tan_Alpha[(int)Y]);
                 cpSel[num].RealX = (int)(16.0f / Cos_Alpha[(int)Y] * Tan_Beta[(int)X]);
 
-                float dis_x = 16.0f * delta_redian_per_pixel / Cos_Alpha[(int)Y] / Cos_Alpha[(int)Y];
-                float dis_y = 16.0f * delta_redian_per_pixel / Cos_Alpha[(int)Y] / Cos_Beta[(int)X] / Cos_Beta[(int)X];
+                float dis_x = 16.0f * delta_radian_per_pixel / Cos_Alpha[(int)Y] / Cos_Alpha[(int)Y];
+                float dis_y = 16.0f * delta_radian_per_pixel / Cos_Alpha[(int)Y] / Cos_Beta[(int)X] / Cos_Beta[(int)X];
                 cpSel[num].Area = (int)(dis_x * dis_y * (float)cp[i].total_num);
                 int area = cpSel[num].Area;
                 //Save Cell
@@ -1777,8 +1777,8 @@ namespace ZALVETIA.Rescue.Lib
             InitLookupTable();
             for (int i = 0; i < 321; i++)
             {
-                curline_cs[i] = new ColorSegement();
-                preline_cs[i] = new ColorSegement();
+                curline_cs[i] = new ColorSegment();
+                preline_cs[i] = new ColorSegment();
             }
 
             for (int i = 0; i < 3600; i++)
@@ -1869,17 +1869,17 @@ namespace ZALVETIA.Rescue.Lib
             _WheelRadius = 0.0f;
             _re_interface = re_interface;
             InitialBase(position);
-            CreateChidren();
+            CreateChildren();
         }
         public DIY_WheelWithArm_RobotEntity(int CT,Microsoft.Robotics.PhysicalModel.Vector3 position, RE_Interface re_interface,bool bFrontCam)
         {
-            // Set before CreateChidren, since sensor creation depends on both.
+            // Set before CreateChildren, since sensor creation depends on both.
             CompetitionType = CT;
             bDriverCam = bFrontCam;
             _WheelRadius = 0.0f;
             _re_interface = re_interface;            
             InitialBase(position);
-            CreateChidren();
+            CreateChildren();
         }
         public DIY_WheelWithArm_RobotEntity( Microsoft.Robotics.PhysicalModel.Vector3 position, RE_Interface re_interface, bool bBNR = false,bool bCSLED=false)
         {
@@ -1888,7 +1888,7 @@ namespace ZALVETIA.Rescue.Lib
             _WheelRadius = 0.0f;
             _re_interface = re_interface;
             InitialBase(position);
-            CreateChidren();
+            CreateChildren();
         }
         public void SetWheelRadius(float radius)
         {
@@ -1902,7 +1902,7 @@ namespace ZALVETIA.Rescue.Lib
             if (_WheelRadius > 0.040f) _WheelRadius = 0.040f;
             _re_interface = re_interface;
             InitialBase(position);
-            CreateChidren();            
+            CreateChildren();            
         }
         private int _SensorPara_Num;
         [DataMember]
@@ -1978,11 +1978,11 @@ namespace ZALVETIA.Rescue.Lib
                 base.Update(update);
                 UpdateSensors(update);
                 // The teleport is applied here on the update thread; ReplaceMyPose only stores it.
-                if (_bRepalce)
+                if (_bReplace)
                 {
                     Position = _newPosition;
                     Rotation = _newRotation;
-                    _bRepalce = false;
+                    _bReplace = false;
                 }
                 //Poll the AI every 16 frames
                 DLL_i++;
@@ -2039,7 +2039,7 @@ namespace ZALVETIA.Rescue.Lib
         private float[] Tan_Beta = { -0.531f, -0.527f, -0.523f, -0.52f, -0.516f, -0.512f, -0.508f, -0.504f, -0.5f, -0.496f, -0.493f, -0.489f, -0.485f, -0.481f, -0.478f, -0.474f, -0.47f, -0.466f, -0.463f, -0.459f, -0.455f, -0.452f, -0.448f, -0.444f, -0.441f, -0.437f, -0.433f, -0.43f, -0.426f, -0.422f, -0.419f, -0.415f, -0.412f, -0.408f, -0.405f, -0.401f, -0.397f, -0.394f, -0.39f, -0.387f, -0.383f, -0.38f, -0.376f, -0.373f, -0.369f, -0.366f, -0.362f, -0.359f, -0.356f, -0.352f, -0.349f, -0.345f, -0.342f, -0.338f, -0.335f, -0.332f, -0.328f, -0.325f, -0.322f, -0.318f, -0.315f, -0.311f, -0.308f, -0.305f, -0.301f, -0.298f, -0.295f, -0.291f, -0.288f, -0.285f, -0.282f, -0.278f, -0.275f, -0.272f, -0.268f, -0.265f, -0.262f, -0.259f, -0.255f, -0.252f, -0.249f, -0.246f, -0.242f, -0.239f, -0.236f, -0.233f, -0.229f, -0.226f, -0.223f, -0.22f, -0.217f, -0.213f, -0.21f, -0.207f, -0.204f, -0.201f, -0.198f, -0.194f, -0.191f, -0.188f, -0.185f, -0.182f, -0.179f, -0.175f, -0.172f, -0.169f, -0.166f, -0.163f, -0.16f, -0.157f, -0.153f, -0.15f, -0.147f, -0.144f, -0.141f, -0.138f, -0.135f, -0.132f, -0.128f, -0.125f, -0.122f, -0.119f, -0.116f, -0.113f, -0.11f, -0.107f, -0.104f, -0.101f, -0.098f, -0.094f, -0.091f, -0.088f, -0.085f, -0.082f, -0.079f, -0.076f, -0.073f, -0.07f, -0.067f, -0.064f, -0.061f, -0.058f, -0.055f, -0.051f, -0.048f, -0.045f, -0.042f, -0.039f, -0.036f, -0.033f, -0.03f, -0.027f, -0.024f, -0.021f, -0.018f, -0.015f, -0.012f, -0.009f, -0.006f, -0.003f, 0f, 0.003f, 0.006f, 0.009f, 0.012f, 0.015f, 0.018f, 0.021f, 0.024f, 0.027f, 0.03f, 0.033f, 0.036f, 0.039f, 0.042f, 0.045f, 0.048f, 0.051f, 0.055f, 0.058f, 0.061f, 0.064f, 0.067f, 0.07f, 0.073f, 0.076f, 0.079f, 0.082f, 0.085f, 0.088f, 0.091f, 0.094f, 0.098f, 0.101f, 0.104f, 0.107f, 0.11f, 0.113f, 0.116f, 0.119f, 0.122f, 0.125f, 0.128f, 0.132f, 0.135f, 0.138f, 0.141f, 0.144f, 0.147f, 0.15f, 0.153f, 0.157f, 0.16f, 0.163f, 0.166f, 0.169f, 0.172f, 0.175f, 0.179f, 0.182f, 0.185f, 0.188f, 0.191f, 0.194f, 0.198f, 0.201f, 0.204f, 0.207f, 0.21f, 0.213f, 0.217f, 0.22f, 0.223f, 0.226f, 0.229f, 0.233f, 0.236f, 0.239f, 0.242f, 0.246f, 0.249f, 0.252f, 0.255f, 0.259f, 0.262f, 0.265f, 0.268f, 0.272f, 0.275f, 0.278f, 0.282f, 0.285f, 0.288f, 0.291f, 0.295f, 0.298f, 0.301f, 0.305f, 0.308f, 0.311f, 0.315f, 0.318f, 0.322f, 0.325f, 0.328f, 0.332f, 0.335f, 0.338f, 0.342f, 0.345f, 0.349f, 0.352f, 0.356f, 0.359f, 0.362f, 0.366f, 0.369f, 0.373f, 0.376f, 0.38f, 0.383f, 0.387f, 0.39f, 0.394f, 0.397f, 0.401f, 0.405f, 0.408f, 0.412f, 0.415f, 0.419f, 0.422f, 0.426f, 0.43f, 0.433f, 0.437f, 0.441f, 0.444f, 0.448f, 0.452f, 0.455f, 0.459f, 0.463f, 0.466f, 0.47f, 0.474f, 0.478f, 0.481f, 0.485f, 0.489f, 0.493f, 0.496f, 0.5f, 0.504f, 0.508f, 0.512f, 0.516f, 0.52f, 0.523f, 0.527f };
         private float[] Cos_Beta = { 0.882f, 0.884f, 0.885f, 0.887f, 0.888f, 0.89f, 0.891f, 0.892f, 0.894f, 0.895f, 0.896f, 0.898f, 0.899f, 0.9f, 0.902f, 0.903f, 0.904f, 0.906f, 0.907f, 0.908f, 0.909f, 0.911f, 0.912f, 0.913f, 0.914f, 0.916f, 0.917f, 0.918f, 0.919f, 0.921f, 0.922f, 0.923f, 0.924f, 0.925f, 0.926f, 0.927f, 0.929f, 0.93f, 0.931f, 0.932f, 0.933f, 0.934f, 0.935f, 0.936f, 0.937f, 0.938f, 0.939f, 0.941f, 0.942f, 0.943f, 0.944f, 0.945f, 0.946f, 0.947f, 0.948f, 0.949f, 0.949f, 0.95f, 0.951f, 0.952f, 0.953f, 0.954f, 0.955f, 0.956f, 0.957f, 0.958f, 0.959f, 0.959f, 0.96f, 0.961f, 0.962f, 0.963f, 0.964f, 0.964f, 0.965f, 0.966f, 0.967f, 0.968f, 0.968f, 0.969f, 0.97f, 0.971f, 0.971f, 0.972f, 0.973f, 0.973f, 0.974f, 0.975f, 0.975f, 0.976f, 0.977f, 0.977f, 0.978f, 0.979f, 0.979f, 0.98f, 0.98f, 0.981f, 0.982f, 0.982f, 0.983f, 0.983f, 0.984f, 0.984f, 0.985f, 0.985f, 0.986f, 0.986f, 0.987f, 0.987f, 0.988f, 0.988f, 0.989f, 0.989f, 0.99f, 0.99f, 0.99f, 0.991f, 0.991f, 0.992f, 0.992f, 0.992f, 0.993f, 0.993f, 0.993f, 0.994f, 0.994f, 0.994f, 0.995f, 0.995f, 0.995f, 0.996f, 0.996f, 0.996f, 0.996f, 0.997f, 0.997f, 0.997f, 0.997f, 0.997f, 0.998f, 0.998f, 0.998f, 0.998f, 0.998f, 0.998f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 1f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.999f, 0.998f, 0.998f, 0.998f, 0.998f, 0.998f, 0.998f, 0.997f, 0.997f, 0.997f, 0.997f, 0.997f, 0.996f, 0.996f, 0.996f, 0.996f, 0.995f, 0.995f, 0.995f, 0.994f, 0.994f, 0.994f, 0.993f, 0.993f, 0.993f, 0.992f, 0.992f, 0.992f, 0.991f, 0.991f, 0.99f, 0.99f, 0.99f, 0.989f, 0.989f, 0.988f, 0.988f, 0.987f, 0.987f, 0.986f, 0.986f, 0.985f, 0.985f, 0.984f, 0.984f, 0.983f, 0.983f, 0.982f, 0.982f, 0.981f, 0.98f, 0.98f, 0.979f, 0.979f, 0.978f, 0.977f, 0.977f, 0.976f, 0.975f, 0.975f, 0.974f, 0.973f, 0.973f, 0.972f, 0.971f, 0.971f, 0.97f, 0.969f, 0.968f, 0.968f, 0.967f, 0.966f, 0.965f, 0.964f, 0.964f, 0.963f, 0.962f, 0.961f, 0.96f, 0.959f, 0.959f, 0.958f, 0.957f, 0.956f, 0.955f, 0.954f, 0.953f, 0.952f, 0.951f, 0.95f, 0.949f, 0.949f, 0.948f, 0.947f, 0.946f, 0.945f, 0.944f, 0.943f, 0.942f, 0.941f, 0.939f, 0.938f, 0.937f, 0.936f, 0.935f, 0.934f, 0.933f, 0.932f, 0.931f, 0.93f, 0.929f, 0.927f, 0.926f, 0.925f, 0.924f, 0.923f, 0.922f, 0.921f, 0.919f, 0.918f, 0.917f, 0.916f, 0.914f, 0.913f, 0.912f, 0.911f, 0.909f, 0.908f, 0.907f, 0.906f, 0.904f, 0.903f, 0.902f, 0.9f, 0.899f, 0.898f, 0.896f, 0.895f, 0.894f, 0.892f, 0.891f, 0.89f, 0.888f, 0.887f, 0.885f, 0.884f };
         #endregion
-        private float delta_redian_per_pixel =  0.0030543f;
+        private float delta_radian_per_pixel =  0.0030543f;
         /// <summary>
         /// Averages every pixel (16 x 16 = 256). Values are written when the capture completes on
         /// taskQueue, not during this call. A grey sensor puts the three-channel mean in ComID1;
@@ -2152,7 +2152,7 @@ namespace ZALVETIA.Rescue.Lib
             // sensor update.
             base.Initialize(device, physicsEngine);
             LoadColorRanges();
-            GetChidren();
+            GetChildren();
             dispatcher = new Dispatcher();
             taskQueue = new DispatcherQueue("sample queue", dispatcher);
         }
