@@ -81,13 +81,13 @@ namespace ZALVETIA.Rescue.Lib
         }
         public void GetSensorValue(out int UsF, out int UsB, out int UsL, out int UsR, out int CsL, out int CsR, out int Rot, out float RotSpL, out float RotSpR)
         {
-            UsF = _SensorValues[25];
-            UsB = _SensorValues[26];
-            UsL = _SensorValues[27];
-            UsR = _SensorValues[28];
-            CsL = _SensorValues[33];
-            CsR = _SensorValues[36];
-            Rot = _SensorValues[51];
+            UsF = _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_FRONT];
+            UsB = _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_BACK];
+            UsL = _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_LEFT];
+            UsR = _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_RIGHT];
+            CsL = _SensorValues[(int)COMPONENT_ENUM.COLOR_SENSOR_LEFT];
+            CsR = _SensorValues[(int)COMPONENT_ENUM.COLOR_SENSOR_RIGHT];
+            Rot = _SensorValues[(int)COMPONENT_ENUM.COMPASS_SENSOR];
             RotSpL = ((WheelShape)LeftWheel.Wheel).WheelState.AxleSpeed * 60f / 3.14159f;
             RotSpR = ((WheelShape)RightWheel.Wheel).WheelState.AxleSpeed * 60f / 3.14159f;
         }
@@ -299,8 +299,7 @@ namespace ZALVETIA.Rescue.Lib
                     List<Byte> strlist = new List<byte>(str);
                     strlist.RemoveRange(0, 10);
                     strlist.RemoveRange(strlist.Count - 2, 2);
-                    string s = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
-                    return s;
+                    return System.Text.Encoding.ASCII.GetString(strlist.ToArray());
                 }
                 catch { }
             }
@@ -354,8 +353,7 @@ namespace ZALVETIA.Rescue.Lib
                     // ASCII.
                     strlist.RemoveRange(0, 6);
                     strlist.RemoveRange(strlist.Count - 2, 2);
-                    string s = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
-                    FB_DebugInfo = s;                    
+                    FB_DebugInfo = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
                 }
                 catch { }
             }
@@ -370,8 +368,7 @@ namespace ZALVETIA.Rescue.Lib
                     List<Byte> strlist = new List<byte>(str);
                     strlist.RemoveRange(0, 10);
                     strlist.RemoveRange(strlist.Count - 2, 2);
-                    string s = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
-                    FB_TeamName = s;
+                    FB_TeamName = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
                 }
                 catch (Exception e)
                 {
@@ -848,8 +845,8 @@ namespace ZALVETIA.Rescue.Lib
                 ssr += "RX:" + ((int)(Rotation.X * 1000)).ToString() + ";";
                 ssr += "RY:" + ((int)(Rotation.Y * 1000)).ToString() + ";";
                 ssr += "RZ:" + ((int)(Rotation.Z * 1000)).ToString() + ";";
-                for (int i = 0; i < 9; i++)ssr += "C" + i.ToString() + ":" + _SensorValues[i + 33]+";";
-                for (int i = 0; i < 3; i++)ssr += "U" + i.ToString() + ":" + _SensorValues[i + 25]+";";
+                for (int i = 0; i < 9; i++)ssr += "C" + i.ToString() + ":" + _SensorValues[i + (int)COMPONENT_ENUM.COLOR_SENSOR_LEFT]+";";
+                for (int i = 0; i < 3; i++)ssr += "U" + i.ToString() + ":" + _SensorValues[i + (int)COMPONENT_ENUM.US_SENSOR_FRONT]+";";
                 ssr += "CP:" + _SensorValues[(int)COMPONENT_ENUM.COMPASS_SENSOR] + ";";
                 ssr += "T:" + _SensorValues[(int)COMPONENT_ENUM.TIMER] + ";";
                 ssr += "CP:" + _SensorValues[(int)COMPONENT_ENUM.COMPASS_SENSOR] + ";";
@@ -1127,8 +1124,8 @@ namespace ZALVETIA.Rescue.Lib
                 }
                 else
                 {
-                    gps.X = gps.X / (float)120;
-                    gps.Z = gps.Z / (float)90;
+                    gps.X = gps.X / 120f;
+                    gps.Z = gps.Z / 90f;
                     gps.X = gps.X < 0 ? 0 : gps.X > 2 ? 2 : gps.X;
                     gps.Z = gps.Z < 0 ? 0 : gps.Z > 2 ? 2 : gps.Z;
                     _SensorValues[(int)COMPONENT_ENUM.GPS_POS_X] = (int)gps.X;
@@ -1169,13 +1166,13 @@ namespace ZALVETIA.Rescue.Lib
                 if (_bAICam) UpdateFrontCamera(FrontCamEntity);
                 UpdateCompassAndTiltSensors(update);
                 int[] Data = new int[_SensorPara_Num];
-                bool bOK = GetSensorData(ref Data); //Data for NetAI        
+                GetSensorData(ref Data); //Data for NetAI
                 UpdateGPSSensor();
             }
             // The history shifts one row every frame, not only on scan frames, so a delay counts
             // frames. Row 0 is copied after this frame's readings; only the first 53 slots are
             // kept.
-            for (int j = 0; j < 53; j++)
+            for (int j = 0; j < (int)COMPONENT_ENUM.TIMER + 1; j++)
             {
                 _SensorValuesRecord[9, j] = _SensorValuesRecord[8, j];_SensorValuesRecord[8, j] = _SensorValuesRecord[7, j];_SensorValuesRecord[7, j] = _SensorValuesRecord[6, j];
                 _SensorValuesRecord[6, j] = _SensorValuesRecord[5, j];_SensorValuesRecord[5, j] = _SensorValuesRecord[4, j];_SensorValuesRecord[4, j] = _SensorValuesRecord[3, j];
@@ -1416,7 +1413,7 @@ namespace ZALVETIA.Rescue.Lib
                         }
                         LookUpTable[num] = (byte)min_num;
                         //Color Average
-                        if (min_num < colors.Count) cv_update[min_num] += new Vector4((float)(i << 2), (float)(j << 2), (float)(k << 2), 1);
+                        if (min_num < colors.Count) cv_update[min_num] += new Vector4(i << 2, j << 2, k << 2, 1);
                     }
                 }
             }
@@ -1699,12 +1696,12 @@ namespace ZALVETIA.Rescue.Lib
                 cpSel[num].CenterY = Y;
                 cpSel[num].total_num = cp[i].total_num;
 
-                cpSel[num].RealY = (int)(16.0f * Tan_Alpha[(int)Y]);
-                cpSel[num].RealX = (int)(16.0f / Cos_Alpha[(int)Y] * Tan_Beta[(int)X]);
+                cpSel[num].RealY = (int)(16.0f * Tan_Alpha[Y]);
+                cpSel[num].RealX = (int)(16.0f / Cos_Alpha[Y] * Tan_Beta[X]);
 
-                float dis_x = 16.0f * delta_radian_per_pixel / Cos_Alpha[(int)Y] / Cos_Alpha[(int)Y];
-                float dis_y = 16.0f * delta_radian_per_pixel / Cos_Alpha[(int)Y] / Cos_Beta[(int)X] / Cos_Beta[(int)X];
-                cpSel[num].Area = (int)(dis_x * dis_y * (float)cp[i].total_num);
+                float dis_x = 16.0f * delta_radian_per_pixel / Cos_Alpha[Y] / Cos_Alpha[Y];
+                float dis_y = 16.0f * delta_radian_per_pixel / Cos_Alpha[Y] / Cos_Beta[X] / Cos_Beta[X];
+                cpSel[num].Area = (int)(dis_x * dis_y * cp[i].total_num);
                 int area = cpSel[num].Area;
                 //Save Cell
                 cpSel[num].color = cp[i].color;
@@ -2067,13 +2064,10 @@ namespace ZALVETIA.Rescue.Lib
                         {
                             for (int i = 0; i < bmp.Length; i++)
                             {
-                                int num = bmp[i];
-                                int num2 = (16711680 & num) >> 16;
-                                int num3 = (65280 & num) >> 8;
-                                int num4 = 255 & num;
-                                averageR += num2;
-                                averageG += num3;
-                                averageB += num4;
+                                int pixel = bmp[i];
+                                averageR += (0xFF0000 & pixel) >> 16;
+                                averageG += (0x00FF00 & pixel) >> 8;
+                                averageB += 0x0000FF & pixel;
                             }
                             averageR = averageR / bmp.Length;
                             averageG = averageG / bmp.Length;
@@ -2136,16 +2130,16 @@ namespace ZALVETIA.Rescue.Lib
             if (_UltraSonic_3 != null) _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_RIGHT] = (int)(_UltraSonic_3.Distance * 100);
             if (_UltraSonic_4 != null) _SensorValues[(int)COMPONENT_ENUM.US_SENSOR_LEFT] = (int)(_UltraSonic_4.Distance * 100);
         }
-        #region Step 10-2  Subscribe To Entity Update Operation
+        #region Dispose
         public override void Dispose()
         {
             if (taskQueue != null) taskQueue.Dispose();
             if (dispatcher != null) dispatcher.Dispose();
             base.Dispose();
         }
-        #endregion //Step 10-2
+        #endregion
 
-        #region Step 10-1a  Initialize on Create Operation
+        #region Initialize
         public override void Initialize(GraphicsDevice device, PhysicsEngine physicsEngine)
         {
             // Capture callbacks are scheduled on this queue, so it must exist before the first
@@ -2156,7 +2150,7 @@ namespace ZALVETIA.Rescue.Lib
             dispatcher = new Dispatcher();
             taskQueue = new DispatcherQueue("sample queue", dispatcher);
         }
-        #endregion //Step 10-1a
+        #endregion
 
     }
 
