@@ -209,12 +209,12 @@ namespace ZALVETIA.Rescue.Lib
         /// 255,216 at the front and 255,217 at the end. Bytes of a frame that is still incomplete
         /// stay in p_data for the next call.
         /// </summary>
-        public void Receive_AIData(Byte[] str)
+        public void Receive_AIData(Byte[] chunk)
         {
             try
             {
-                if (str == null) return;
-                p_data.AddRange(str);
+                if (chunk == null) return;
+                p_data.AddRange(chunk);
                 // p_packet is rebuilt from p_data on every call, so a frame split across calls is
                 // scanned again from its header.
                 p_packet.Clear();
@@ -286,17 +286,17 @@ namespace ZALVETIA.Rescue.Lib
         /// Reads a GetID reply without needing an entity. It returns an empty string on null, short
         /// or unparsable input; the name runs from offset 10 to two bytes before the end.
         /// </summary>
-        public static string AI_Net_GetID(Byte[] str)
+        public static string AI_Net_GetID(Byte[] packet)
         {
-            if (str == null) return "";
-            if (str.Length < 8) return "";
-            if (str[0] != 204 && str[1] != 221) return "";
-            AI_CMD Command = (AI_CMD)BitConverter.ToInt32(str, 2);
+            if (packet == null) return "";
+            if (packet.Length < 8) return "";
+            if (packet[0] != 204 && packet[1] != 221) return "";
+            AI_CMD Command = (AI_CMD)BitConverter.ToInt32(packet, 2);
             if (Command == AI_CMD.GetID)
             {
                 try
                 {
-                    List<Byte> strlist = new List<byte>(str);
+                    List<Byte> strlist = new List<byte>(packet);
                     strlist.RemoveRange(0, 10);
                     strlist.RemoveRange(strlist.Count - 2, 2);
                     return System.Text.Encoding.ASCII.GetString(strlist.ToArray());
@@ -310,32 +310,32 @@ namespace ZALVETIA.Rescue.Lib
         int FB_Teleport = 0;
         int FB_GameID = -1;
         string FB_TeamName = "";
-        public void ProcessJPEG(Byte[] str)
+        public void ProcessJPEG(Byte[] packet)
         {
-            FrontCamBMP = new Bitmap(new MemoryStream(str));
+            FrontCamBMP = new Bitmap(new MemoryStream(packet));
         }
         private DateTime LastReceivedTime = DateTime.Now;
         /// <summary>
         /// Takes a frame as rebuilt by Receive_AIData: 204,221, the command at offset 2, data from
         /// offset 6, and 204,221 as the last two bytes. n ints therefore make 4n + 8 bytes.
         /// </summary>
-        public void ProcessPackage(Byte[] str)
+        public void ProcessPackage(Byte[] packet)
         {
-            if (str == null) return;
-            if (str.Length < 8) return;
-            if (str[0] != 204 && str[1] != 221) return;
+            if (packet == null) return;
+            if (packet.Length < 8) return;
+            if (packet[0] != 204 && packet[1] != 221) return;
             LastReceivedTime = DateTime.Now;
-            AI_CMD Command = (AI_CMD)BitConverter.ToInt32(str, 2);
+            AI_CMD Command = (AI_CMD)BitConverter.ToInt32(packet, 2);
             if (Command == AI_CMD.GetActuatorCommand)
             {
                 // Only the exact length is accepted. With 6 actuators the frame must be 6*4 + 8 =
                 // 32 bytes; anything else is ignored and the previous command stays.
-                if (str.Length != ActuatorPara_Num * 4 + 8) return;
+                if (packet.Length != ActuatorPara_Num * 4 + 8) return;
                 // Allocated on the first reply and reused after that.
                 if (FB_Command == null) FB_Command = new int[ActuatorPara_Num];
                 for (int i = 0; i < ActuatorPara_Num; i++)
                 {
-                    FB_Command[i] = BitConverter.ToInt32(str, i * 4 + 6);
+                    FB_Command[i] = BitConverter.ToInt32(packet, i * 4 + 6);
                 }
                 // In network mode commands are applied when a reply arrives, not from ExeAI.
                 if (bNetAI)
@@ -348,7 +348,7 @@ namespace ZALVETIA.Rescue.Lib
             {
                 try
                 {
-                    List<Byte> strlist = new List<byte>(str);
+                    List<Byte> strlist = new List<byte>(packet);
                     // The text runs from offset 6 up to two bytes before the end and is read as
                     // ASCII.
                     strlist.RemoveRange(0, 6);
@@ -363,9 +363,9 @@ namespace ZALVETIA.Rescue.Lib
                 {
                     // The game ID sits at offsets 6..9 and the team name runs from offset 10 to
                     // the trailer, so at least 12 bytes are needed.
-                    if (str.Length < 12) return;
-                    FB_GameID = BitConverter.ToInt32(str, 6);
-                    List<Byte> strlist = new List<byte>(str);
+                    if (packet.Length < 12) return;
+                    FB_GameID = BitConverter.ToInt32(packet, 6);
+                    List<Byte> strlist = new List<byte>(packet);
                     strlist.RemoveRange(0, 10);
                     strlist.RemoveRange(strlist.Count - 2, 2);
                     FB_TeamName = System.Text.Encoding.ASCII.GetString(strlist.ToArray());
@@ -380,8 +380,8 @@ namespace ZALVETIA.Rescue.Lib
                 try
                 {
                     // A teleport reply carries exactly one int: 8 + 4 = 12 bytes.
-                    if (str.Length != 12) return;
-                    FB_Teleport = BitConverter.ToInt32(str, 6);
+                    if (packet.Length != 12) return;
+                    FB_Teleport = BitConverter.ToInt32(packet, 6);
                 }
                 catch { }
             }
@@ -1481,22 +1481,22 @@ namespace ZALVETIA.Rescue.Lib
         private void CP_FirstLine(int background_color)
         {
             bool bbackground;
-            int cur_c;
-            int num1, num2;
+            int run_color;
+            int y, run;
             int cur_color = c_img[0];
-            num2 = 0;
-            num1 = 0;
+            run = 0;
+            y = 0;
             total_color_patches = 0;
             curline_csp = curline_cs;
             preline_csp = preline_cs;
-            cur_c = cur_color;
+            run_color = cur_color;
             if (cur_color == background_color) bbackground = true;
             else
             {
                 bbackground = false;
-                curline_cs[num2].color = cur_color;
-                curline_cs[num2].st_x = 0;
-                curline_cs[num2].end_x = -1;
+                curline_cs[run].color = cur_color;
+                curline_cs[run].st_x = 0;
+                curline_cs[run].end_x = -1;
             }
             for (int i = 1; i < 320; i++)
             {
@@ -1504,39 +1504,39 @@ namespace ZALVETIA.Rescue.Lib
                 if (bbackground)
                 {
                     if (cur_color == background_color) continue;
-                    curline_cs[num2].color = cur_color;
-                    curline_cs[num2].st_x = i;
-                    curline_cs[num2].end_x = -1;
-                    cur_c = cur_color;
+                    curline_cs[run].color = cur_color;
+                    curline_cs[run].st_x = i;
+                    curline_cs[run].end_x = -1;
+                    run_color = cur_color;
                     bbackground = false;
                 }
                 else
                 {
-                    if (cur_c == cur_color) continue;
-                    curline_cs[num2].end_x = i;
-                    NewColorPatch(num2, num1, cur_c);
-                    num2++;
+                    if (run_color == cur_color) continue;
+                    curline_cs[run].end_x = i;
+                    NewColorPatch(run, y, run_color);
+                    run++;
                     if (cur_color == background_color) bbackground = true;
                     else
                     {
-                        curline_cs[num2].color = cur_color;
-                        curline_cs[num2].st_x = i;
-                        curline_cs[num2].end_x = -1;
-                        cur_c = cur_color;
+                        curline_cs[run].color = cur_color;
+                        curline_cs[run].st_x = i;
+                        curline_cs[run].end_x = -1;
+                        run_color = cur_color;
                     }
                 }
             }
-            if (curline_cs[num2].end_x == -1 && !bbackground)
+            if (curline_cs[run].end_x == -1 && !bbackground)
             {
-                curline_cs[num2].end_x = 320;
-                NewColorPatch(num2, num1, curline_csp[num2].color);
-                num2++;
+                curline_cs[run].end_x = 320;
+                NewColorPatch(run, y, curline_csp[run].color);
+                run++;
             }
             // A sentinel at 326 with colour -1 follows the last run. It stops both scans in
             // MergeColorSegment, since 326 lies beyond every x.
-            curline_cs[num2].end_x = 326;
-            curline_cs[num2].st_x = 326;
-            curline_cs[num2].color = -1;
+            curline_cs[run].end_x = 326;
+            curline_cs[run].st_x = 326;
+            curline_cs[run].color = -1;
         }
 
         /// <summary>
@@ -1595,13 +1595,13 @@ namespace ZALVETIA.Rescue.Lib
 
         /// <summary>
         /// The two run buffers swap by row parity, leaving the previous row's runs in preline_csp.
-        /// num2 is 1 while inside background, and num1 is the run index.
+        /// in_background is 1 while inside background, and run is the run index.
         /// </summary>
         private void CP_NextLine(int background_color, int y)
         {
             int y_pos = y * 320;
-            int cur_c;
-            int num1 = 0, num2 = 0, cur_color = c_img[y_pos];
+            int run_color;
+            int run = 0, in_background = 0, cur_color = c_img[y_pos];
 
             if (y % 2 == 0)
             {
@@ -1613,52 +1613,52 @@ namespace ZALVETIA.Rescue.Lib
                 curline_csp = preline_cs;
                 preline_csp = curline_cs;
             }
-            cur_c = cur_color;
-            if (cur_color == background_color) num2 = 1;
+            run_color = cur_color;
+            if (cur_color == background_color) in_background = 1;
             else
             {
-                num2 = 0;
-                curline_csp[num1].color = cur_color;
-                curline_csp[num1].st_x = 0;
-                curline_csp[num1].end_x = -1;
+                in_background = 0;
+                curline_csp[run].color = cur_color;
+                curline_csp[run].st_x = 0;
+                curline_csp[run].end_x = -1;
             }
             for (int x = 1; x < 320; x++)
             {
                 cur_color = c_img[x + y_pos];
-                if (num2 == 1)
+                if (in_background == 1)
                 {
                     if (cur_color == background_color) continue;
-                    curline_csp[num1].color = cur_color;
-                    curline_csp[num1].st_x = x;
-                    curline_csp[num1].end_x = -1;
-                    cur_c = cur_color;
-                    num2 = 0;
+                    curline_csp[run].color = cur_color;
+                    curline_csp[run].st_x = x;
+                    curline_csp[run].end_x = -1;
+                    run_color = cur_color;
+                    in_background = 0;
                 }
                 else
                 {
-                    if (cur_c == cur_color) continue;
-                    curline_csp[num1].end_x = x;
-                    MergeColorSegment(num1, y);
-                    num1++;
-                    if (cur_color == background_color) num2 = 1;
+                    if (run_color == cur_color) continue;
+                    curline_csp[run].end_x = x;
+                    MergeColorSegment(run, y);
+                    run++;
+                    if (cur_color == background_color) in_background = 1;
                     else
                     {
-                        curline_csp[num1].color = cur_color;
-                        curline_csp[num1].st_x = x;
-                        curline_csp[num1].end_x = -1;
-                        cur_c = cur_color;
+                        curline_csp[run].color = cur_color;
+                        curline_csp[run].st_x = x;
+                        curline_csp[run].end_x = -1;
+                        run_color = cur_color;
                     }
                 }
             }
-            if (curline_csp[num1].end_x == -1 && num2 == 0)
+            if (curline_csp[run].end_x == -1 && in_background == 0)
             {
-                curline_csp[num1].end_x = 320;
-                MergeColorSegment(num1, y);
-                num1++;
+                curline_csp[run].end_x = 320;
+                MergeColorSegment(run, y);
+                run++;
             }
-            curline_csp[num1].end_x = 326;
-            curline_csp[num1].st_x = 326;
-            curline_csp[num1].color = -1;
+            curline_csp[run].end_x = 326;
+            curline_csp[run].st_x = 326;
+            curline_csp[run].color = -1;
         }
 
         private void GetColorPatches()
